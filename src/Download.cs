@@ -37,9 +37,9 @@ namespace QUABETIX
                             fs.Write(buf, 0, n);
                             sha.TransformBlock(buf, 0, n, null, 0);
                             done += n;
-                            // Without a Content-Length, total is -1 and pct stays -1, so after the
-                            // first draw only the final Progress call redraws.
-                            int pct = total > 0 ? (int)(done * 100 / total) : -1;
+                            // Without a Content-Length, total is -1 and pct follows the megabytes
+                            // the line shows, to one decimal.
+                            int pct = total > 0 ? (int)(done * 100 / total) : (int)(done * 10 / 1048576);
                             // Draw on change, max every 150 ms.
                             if (pct != lastPct && (System.DateTime.UtcNow - lastDraw)
                                     .TotalMilliseconds > 150)

@@ -30,9 +30,11 @@ namespace QUABETIX
 
     public static class Files
     {
-        // Adds the \\?\ prefix so paths beyond MAX_PATH still work.
+        // Adds the \\?\ prefix so paths beyond MAX_PATH still work on Windows; where the
+        // separator is not a backslash (Mono on Unix) the path is returned unchanged.
         public static string Long(string fullPath)
         {
+            if (System.IO.Path.DirectorySeparatorChar != '\\') return fullPath;
             // Paths already prefixed are left alone so calling this twice is harmless.
             if (fullPath.StartsWith(@"\\?\")) return fullPath;
             // Network paths need the UNC form: \\server\share becomes \\?\UNC\server\share.

@@ -8,9 +8,11 @@ namespace QUABETIX
         // "..\..\" is refused instead of written somewhere we did not ask.
         public static void Extract(string zipPath, string dest)
         {
-            // A trailing backslash keeps the prefix test exact: without it "C:\app.new" would also
+            // A trailing separator keeps the prefix test exact: without it "C:\app.new" would also
             // accept "C:\app.newer\x".
-            string root = System.IO.Path.GetFullPath(dest).TrimEnd(new char[] { '\\' }) + "\\";
+            string root = System.IO.Path.GetFullPath(dest)
+                .TrimEnd(new char[] { System.IO.Path.DirectorySeparatorChar })
+                + System.IO.Path.DirectorySeparatorChar;
             System.IO.Directory.CreateDirectory(Files.Long(root));
             using (System.IO.Compression.ZipArchive a =
                        System.IO.Compression.ZipFile.OpenRead(zipPath))
