@@ -160,8 +160,7 @@ namespace QUABETIX.Tests
         public void UnreachableServerExitsOneAndWaitsForEnter()
         {
             server.Dispose();
-            Assert.Equal(1, Run("--no-launch"));
-            // Main resets Console.In under Mono, so the prompt is tried on the exe itself.
+            // Main resets Console.In under Mono, so the exe itself is run, without --yes.
             System.Diagnostics.ProcessStartInfo si = new System.Diagnostics.ProcessStartInfo("mono",
                 "\"" + typeof(Program).Assembly.Location + "\" --api " + server.Url + " --log \"" + log + "\"");
             si.UseShellExecute = false;

@@ -35,12 +35,20 @@ namespace QUABETIX.Tests
         {
             Package = package;
             System.Security.Cryptography.SHA256 sha = System.Security.Cryptography.SHA256.Create();
-            Fields = new System.Collections.Generic.Dictionary<string, object>
+            Fields = ManifestFields(version, Url + "release/package.zip",
+                                    System.BitConverter.ToString(sha.ComputeHash(package)).Replace("-", ""));
+        }
+
+        // Every key ManifestParser requires.
+        public static System.Collections.Generic.Dictionary<string, object> ManifestFields(
+            string version, string packageUrl, string sha256)
+        {
+            return new System.Collections.Generic.Dictionary<string, object>
             {
                 { "version", version },
                 { "min_app_version", "1.0.0" },
-                { "package_url", Url + "release/package.zip" },
-                { "sha256", System.BitConverter.ToString(sha.ComputeHash(package)).Replace("-", "") },
+                { "package_url", packageUrl },
+                { "sha256", sha256 },
                 { "root_folder_name", "Q7MACRO" },
                 { "min_launcher_version", "1.0.0" }
             };

@@ -7,16 +7,8 @@ namespace QUABETIX.Tests
     {
         static string Manifest(string key, object value)
         {
-            System.Collections.Generic.Dictionary<string, object> d =
-                new System.Collections.Generic.Dictionary<string, object>
-            {
-                { "version", "2.0.0" },
-                { "min_app_version", "1.0.0" },
-                { "package_url", "https://example.com/p.zip" },
-                { "sha256", new string('a', 64) },
-                { "root_folder_name", "Q7MACRO" },
-                { "min_launcher_version", "1.0.0" }
-            };
+            System.Collections.Generic.Dictionary<string, object> d = ReleaseServer.ManifestFields(
+                "2.0.0", "https://example.com/p.zip", new string('a', 64));
             if (value == null) d.Remove(key);
             else d[key] = value;
             return new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(d);
