@@ -10,7 +10,7 @@ namespace QUABETIX
         public static void Run(string url, string dest, string expectedSha)
         {
             HttpWebRequest req = (HttpWebRequest)WebRequest.Create(url);
-            req.UserAgent = "QUABETIX MACRO-Updater/" + Brand.UpdaterVersion;
+            req.UserAgent = Brand.Name + "-Updater/" + Brand.UpdaterVersion;
             req.AllowAutoRedirect = true;
             // A dead server should end the attempt, not hang the updater forever.
             req.Timeout = 30 * 1000;

@@ -177,7 +177,7 @@ namespace QUABETIX
                 {
                     wc.Encoding = System.Text.Encoding.UTF8;
                     wc.Headers[System.Net.HttpRequestHeader.UserAgent] =
-                        "QUABETIX MACRO-Updater/" + Brand.UpdaterVersion;
+                        Brand.Name + "-Updater/" + Brand.UpdaterVersion;
                     json = wc.DownloadString(url);
                 }
             }
